@@ -32,7 +32,7 @@ namespace ObeliskStubs
                     k.SetValue("DisplayVersion", v.Groups[1].Value);
                 }
                 // A plain text file stands in for the shell link.
-                string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolderOption.Create);
+                string desktop = Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)).FullName;
                 string lnk = Path.Combine(desktop, "Obelisk.lnk");
                 if (a[2] == "1") File.WriteAllText(lnk, exe); else File.Delete(lnk);
                 using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
