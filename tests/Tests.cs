@@ -105,7 +105,7 @@ namespace ObeliskWebSetup.Tests
             Assert.That(p.ExitCode, Is.EqualTo(0));
         }
 
-        // A shown window whose first check has failed (no server), so state is 'error' and card null.
+        // A shown window whose first check has failed, so state is 'error' and card null.
         private static Form1 FailedCheck()
         {
             Form1 f = new Form1();
@@ -207,10 +207,8 @@ namespace ObeliskWebSetup.Tests
             string served = Installer();
             SetupHelpers.Card c = CardFrom(served);
             using (UpdateServer s = Serve(served))
-            using (Form1 f = new Form1())
+            using (Form1 f = FailedCheck())
             {
-                f.Show();
-                Until(() => (string)Get(f, "state") == "error");
                 Assert.That(Ctl<Label>(f, "status").Text, Does.Contain("not signed by the developer"));
                 Set(f, "card", c);
                 Ctl<TextBox>(f, "dirBox").Text = Path.Combine(tmp, "My Games");
