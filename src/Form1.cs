@@ -58,7 +58,8 @@ namespace ObeliskWebSetup
                 // Looks for an embedded resource named exactly 'logo.png'; any failure leaves the
                 // picture box empty.
                 using (Stream st = Assembly.GetExecutingAssembly().GetManifestResourceStream("logo.png"))
-                    logo.Image = Image.FromStream(st);
+                using (Image img = Image.FromStream(st))
+                    logo.Image = new Bitmap(img);
             }
             catch { }
             Controls.Add(logo);
