@@ -186,7 +186,7 @@ namespace ObeliskWebSetup
         private static HttpWebRequest Req(string path)
         {
             HttpWebRequest r = (HttpWebRequest)WebRequest.Create(Server + path);
-            r.UserAgent = "ObeliskSetup/1";
+            r.UserAgent = "ObeliskSetup/" + SetupVer;
             // 30 s to get the response and 60 s for each read or write on its stream, so a stalled
             // download throws instead of hanging.
             r.Timeout = 30000; r.ReadWriteTimeout = 60000;
