@@ -157,8 +157,8 @@ namespace ObeliskWebSetup
                 // as UTF-8. VerifyData hashes it with SHA-256 and reads the 64 bytes as r then s.
                 // Latest lowercases the hash first, so the signed text must use lowercase hex,
                 // e.g. '...|1.2|<hex>|5000'.
-                using (var key = System.Security.Cryptography.CngKey.Import(blob, System.Security.Cryptography.CngKeyBlobFormat.EccPublicBlob))
-                using (var ecdsa = new System.Security.Cryptography.ECDsaCng(key) { HashAlgorithm = System.Security.Cryptography.CngAlgorithm.Sha256 })
+                using (var key = CngKey.Import(blob, CngKeyBlobFormat.EccPublicBlob))
+                using (var ecdsa = new ECDsaCng(key) { HashAlgorithm = CngAlgorithm.Sha256 })
                     return ecdsa.VerifyData(Encoding.UTF8.GetBytes("obelisk-update|" + version + "|" + sha256 + "|" + bytes), sig);
             }
             catch { return false; }
